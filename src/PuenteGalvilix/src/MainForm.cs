@@ -350,7 +350,7 @@ internal sealed class MainForm : Form
     private int DaysLeft()
     {
         if (string.IsNullOrWhiteSpace(_cfg.PlanExpiry)) return int.MinValue;
-        if (!DateTime.TryParse(_cfg.PlanExpiry, out var d)) return int.MinValue;
+        if (!DateTime.TryParseExact(_cfg.PlanExpiry, "dd/MM/yyyy", null, System.Globalization.DateTimeStyles.None, out var d)) return int.MinValue;
         return (int)Math.Ceiling((d.Date - DateTime.Today).TotalDays);
     }
 

@@ -35,7 +35,7 @@ internal sealed class FrpcRunner
         if (_cts != null) return;
         File.WriteAllText(TomlPath, Toml());
         var cts = _cts = new CancellationTokenSource();
-        Set(new StatusSnapshot(BridgeStatus.Connecting, null, 0));
+        Update(_ => new StatusSnapshot(BridgeStatus.Connecting, null, 0));
         Task.Run(() => LoopAsync(cts.Token));
     }
 
@@ -49,7 +49,7 @@ internal sealed class FrpcRunner
             p = _proc; _proc = null;
         }
         try { p?.Kill(); p?.WaitForExit(5000); } catch { /* ya terminó */ }
-        Set(Snapshot with { Status = BridgeStatus.Stopped, ActiveProxies = 0 });
+        Update(s => s with { Status = BridgeStatus.Stopped, ActiveProxies = 0 });
     }
 
     public void Restart() { Stop(); Start(); }
@@ -92,9 +92,9 @@ internal sealed class FrpcRunner
             catch (Exception e)
             {
                 _log.Error("No se pudo iniciar frpc: " + e.Message);
-                Set(Snapshot with { LastError = "No se pudo iniciar frpc: " + e.Message });
+                Update(s => s with { LastError = "No se pudo iniciar frpc: " + e.Message });
             }
-            Set(Snapshot with { Status = BridgeStatus.Connecting, ActiveProxies = 0 });
+            Update(s => s with { Status = BridgeStatus.Connecting, ActiveProxies = 0 });
             try { await Task.Delay(5000, ct); } catch (OperationCanceledException) { return; }
         }
     }
@@ -106,16 +106,17 @@ internal sealed class FrpcRunner
         if (!IsRunning) return;
         var m = LogLine.Match(line);
         if (line.Contains("login to server success"))
-            Set(Snapshot with { Status = BridgeStatus.Connected, LastError = null, ActiveProxies = 0 });
+            Update(s => s with { Status = BridgeStatus.Connected, LastError = null, ActiveProxies = 0 });
         else if (line.Contains("start proxy success"))
-            Set(Snapshot with { Status = BridgeStatus.Connected, ActiveProxies = Snapshot.ActiveProxies + 1 });
+            Update(s => s with { Status = BridgeStatus.Connected, ActiveProxies = s.ActiveProxies + 1 });
         else if (m.Success && m.Groups[1].Value is "W" or "E")
-            Set(Snapshot with { LastError = m.Groups[2].Value });
+            Update(s => s with { LastError = m.Groups[2].Value });
     }
 
-    private void Set(StatusSnapshot s)
+    private void Update(Func<StatusSnapshot, StatusSnapshot> change)
     {
-        lock (_lock) Snapshot = s;
+        StatusSnapshot s;
+        lock (_lock) s = Snapshot = change(Snapshot);
         SnapshotChanged?.Invoke(s);
     }
 }

@@ -59,7 +59,7 @@ internal static class Updater
         File.Move(current, old);
         File.Copy(exe, current);
         Process.Start(new ProcessStartInfo(current) { UseShellExecute = false, WorkingDirectory = ConfigStore.Dir });
-        // Termina el bucle de mensajes sin pasar por FormClosing, que solo oculta a la bandeja.
+        // Termina el bucle de mensajes (Environment.Exit se cuelga bajo Mono).
         Application.ExitThread();
     }
 }

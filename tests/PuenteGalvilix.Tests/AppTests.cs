@@ -1,5 +1,7 @@
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using System.Windows.Forms;
 
 namespace PuenteGalvilix.Tests;
 
@@ -88,5 +90,17 @@ public class AppTests
         Assert.True(AutoStart.Disable().ok);
         Assert.False(AutoStart.IsEnabled());
         Assert.False(AutoStart.Disable().ok);
+    }
+
+    [Fact]
+    public void CloseHidesToTrayButShutdownLetsTheWindowClose()
+    {
+        using var form = new MainForm(new AppConfig(), new AppLog());
+        var onClosing = typeof(Form).GetMethod("OnFormClosing", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        var user = new FormClosingEventArgs(CloseReason.UserClosing, false);
+        var shutdown = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+        onClosing.Invoke(form, new object[] { user });
+        onClosing.Invoke(form, new object[] { shutdown });
+        Assert.Equal((true, false), (user.Cancel, shutdown.Cancel));
     }
 }

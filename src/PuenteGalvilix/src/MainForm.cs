@@ -46,7 +46,7 @@ internal sealed class MainForm : Form
         Resize += (_, _) => { if (WindowState == FormWindowState.Minimized) HideToTray(); };
         FormClosing += (_, e) =>
         {
-            if (!_reallyClose) { e.Cancel = true; HideToTray(); return; }
+            if (!_reallyClose && e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; HideToTray(); return; }
             _timer.Stop(); _renew.Stop();
             try { _tray.Visible = false; } catch { }
         };

@@ -355,8 +355,7 @@ internal sealed class MainForm : Form
     }
 
     private static string NormalizeCode(string raw)
-        => new(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(
-            (raw ?? "").ToUpperInvariant(), char.IsLetterOrDigit)));
+        => new((raw ?? "").ToUpperInvariant().Where(char.IsLetterOrDigit).ToArray());
 
     /// <summary>Muestra el código con guiones: "LUXI-1A57-30DA" / "1A57-30DA".</summary>
     private static string FormatCode(string raw)
@@ -638,13 +637,12 @@ internal sealed class MainForm : Form
     private void ShowLogs()
     {
         var dir = ConfigStore.LogsDir;
-        string file = System.IO.Directory.Exists(dir)
-            ? (System.Linq.Enumerable.OrderByDescending(System.IO.Directory.EnumerateFiles(dir, "puente-*.log"),
-                  System.IO.File.GetLastWriteTime).FirstOrDefault() ?? "")
+        string file = Directory.Exists(dir)
+            ? (Directory.EnumerateFiles(dir, "puente-*.log")
+                  .OrderByDescending(File.GetLastWriteTime).FirstOrDefault() ?? "")
             : "";
-        var logPath = file;
-        var txt = System.IO.File.Exists(logPath)
-            ? System.IO.File.ReadAllText(logPath)
+        var txt = File.Exists(file)
+            ? File.ReadAllText(file)
             : "(sin logs todavía)";
         var f = new Form { Text = "Logs (sin credenciales)", Width = 840, Height = 540, StartPosition = FormStartPosition.CenterParent };
         f.BackColor = Theme.Background;

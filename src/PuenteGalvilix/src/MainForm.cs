@@ -221,7 +221,7 @@ internal sealed class MainForm : Form
         optPanel.Controls.Add(_chkAutoStart);
         var ver = new Label
         {
-            Text = $"GALVILIX · frpc 0.71.0",
+            Text = "GALVILIX · frpc 0.71.0",
             Font = Theme.MonoSmall, ForeColor = Theme.Sub, AutoSize = true
         };
         ver.Location = new Point(852 - ver.PreferredWidth - 20, 16);
